@@ -61,9 +61,8 @@ namespace Softpad
         void CheckForeground()
         {
             string exe = Foreground.ExeName();
-            // Apps not in the list fall back to "general", so foregroundLayer is never null after
-            // this line and the not-listed branches further down are not reached from here.
-            string layer = matcher.LayerFor(exe) ?? "general";
+            // Null for apps not in the list, which keep the current layer.
+            string layer = matcher.LayerFor(exe);
             // When neither the exe nor its layer changed, only the tray is refreshed, so the pad
             // gets no LAYER command every 250 ms.
             if (exe == foregroundExe && layer == foregroundLayer)

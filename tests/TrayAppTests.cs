@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Softpad.Tests {
+    // The tray program as Program.Main builds it, with no pad plugged in.
+    public class TrayAppTests {
+        [Fact]
+        public void TrayNamesTheAppInFrontAndFollowsEditsOfTheAppList() {
+            Desktop.WriteAppList(DateTime.UtcNow.AddMinutes(-1), "slack: slack");
+            Process xterm = Desktop.Xterm();
+            try {
+                using (var app = new TrayApp()) {
+                    Assert.Equal("App in front: xterm (not in the app list, keeps none yet)", Desktop.Menu(app)[1].Text);
+                    Assert.NotNull(Desktop.Item(app, "App list", "Last app in front: xterm"));
+
+                    Desktop.WriteAppList(DateTime.UtcNow, "slack: slack, xterm");
+                    Assert.True(Desktop.Pump(() => Desktop.Tip(app) == "Softpad · Slack · pad not found · xterm", 5));
+                    ToolStripItemCollection menu = Desktop.Menu(app);
+                    Assert.Equal("App in front: xterm → Slack layer", menu[1].Text);
+                    Assert.Equal("Pad: not found (plug into the USB/OTG port)", menu[2].Text);
+                    Assert.True(Desktop.Item(app, "Set layer now", "Slack").Checked);
+                    Assert.Equal("Slack: slack, xterm", Desktop.Item(app, "App list").DropDownItems[2].Text);
+                }
+            } finally {
+                Desktop.Close(xterm);
+            }
+        }
+
+        [Fact]
+        public void EditAppListAndOpenLogStartNotepadWithTheirFiles() {
+            // A Notepad of the test's own, first on PATH, notes the files it is asked to open.
+            string bin = Path.Combine(Path.GetTempPath(), "softpad-notepad");
+            string calls = Path.Combine(bin, "calls.txt");
+            Directory.CreateDirectory(bin);
+            File.Delete(calls);
+            File.WriteAllText(Path.Combine(bin, "notepad.exe"), "#!/bin/sh\necho \"$1\" >> '" + calls + "'\n");
+            Desktop.Run("chmod", "+x " + Path.Combine(bin, "notepad.exe"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try {
+                using (var app = new TrayApp()) {
+                    File.Delete(new AppMatcher().FilePath);
+                    Desktop.Item(app, "App list", "Edit app list…").PerformClick();
+                    Desktop.Item(app, "App list", "Open log").PerformClick();
+                    Assert.True(Desktop.Pump(() => File.Exists(calls) && File.ReadAllLines(calls).Length == 2, 5));
+                    Assert.Equal(new[] { new AppMatcher().FilePath, Log.FilePath }, File.ReadAllLines(calls));
+                    Assert.True(File.Exists(new AppMatcher().FilePath));
+                }
+            } finally {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void StartWithWindowsTogglesTheRunValueAndQuitEndsTheProgram() {
+            const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            using (var app = new TrayApp()) {
+                Desktop.Item(app, "Start with Windows").PerformClick();
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(runKey))
+                    Assert.Equal("\"" + Application.ExecutablePath + "\"", key.GetValue("SoftpadCompanion"));
+                Assert.True(Desktop.Item(app, "Start with Windows").Checked);
+                Desktop.Item(app, "Start with Windows").PerformClick();
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(runKey))
+                    Assert.Null(key.GetValue("SoftpadCompanion"));
+                Assert.False(Desktop.Item(app, "Start with Windows").Checked);
+
+                bool quit = false;
+                var timer = new Timer { Interval = 100 };
+                timer.Tick += delegate {
+                    timer.Stop();
+                    // If Quit leaves the loop running, the loop is ended here after a while.
+                    if (quit) { Application.ExitThread(); return; }
+                    quit = true;
+                    Desktop.Item(app, "Quit").PerformClick();
+                    timer.Interval = 5000;
+                    timer.Start();
+                };
+                timer.Start();
+                DateTime started = DateTime.UtcNow;
+                Application.Run(app);
+                timer.Dispose();
+                Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
+            }
+        }
+    }
+}
