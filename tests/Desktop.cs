@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -77,6 +78,23 @@ namespace Softpad.Tests {
                 items = item.DropDownItems;
             }
             return item;
+        }
+    
+        // Clicks an item whose action shows message boxes, closing each box as it opens; returns
+        // their captions.
+        public static List<string> ClickClosingMessages(ToolStripMenuItem item) {
+            var captions = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 }) {
+                timer.Tick += delegate {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {
+                        captions.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                item.PerformClick();
+            }
+            return captions;
         }
     }
 }

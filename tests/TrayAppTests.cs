@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using Xunit;
 
 namespace Softpad.Tests {
-    // The tray program as Program.Main builds it, with no pad plugged in.
+    // The tray program as Program.Main builds it; only the last test plugs in a pad.
     public class TrayAppTests {
         [Fact]
         public void TrayNamesTheAppInFrontAndFollowsEditsOfTheAppList() {
@@ -84,6 +84,40 @@ namespace Softpad.Tests {
                 Application.Run(app);
                 timer.Dispose();
                 Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
+            }
+        }
+    
+        [Fact]
+        public void TrayKeepsThePadOnTheLayerChosenAndLetsItGo() {
+            Desktop.WriteAppList(DateTime.UtcNow.AddMinutes(-1), "cursor: xterm");
+            Process xterm = Desktop.Xterm();
+            try {
+                using (var pad = new PadStandIn("/dev/ttyACM14"))
+                using (var app = new TrayApp()) {
+                    Assert.True(pad.Receives("OS win"));
+                    Assert.True(pad.Receives("LAYER cursor"));
+                    Assert.Equal("Softpad · General · /dev/ttyACM14 · xterm", Desktop.Tip(app));
+
+                    Desktop.Item(app, "Set layer now", "Slack").PerformClick();
+                    Assert.True(pad.Receives("LAYER slack"));
+
+                    Desktop.Item(app, "Pause (free the COM port)").PerformClick();
+                    Assert.False(Desktop.Pad(app).IsOpen);
+                    Assert.Equal("Pad: paused (port free for the configurator)", Desktop.Menu(app)[2].Text);
+                    Desktop.Item(app, "Resume (reconnect to pad)").PerformClick();
+                    Assert.True(Desktop.Pad(app).IsOpen);
+                    Assert.True(pad.Receives("OS win"));
+                    Assert.True(pad.Receives("LAYER slack"));
+
+                    // Mono can't open the configurator's address, so the click also shows an error.
+                    Assert.Equal(new[] { "Softpad" }, Desktop.ClickClosingMessages(Desktop.Item(app, "Customize keys…")));
+                    Assert.False(Desktop.Pad(app).IsOpen);
+                    Assert.Equal("Pad: waiting for the configurator to connect", Desktop.Menu(app)[2].Text);
+                    Assert.Equal("Softpad · Slack (paused) · xterm", Desktop.Tip(app));
+                    Assert.False(Desktop.Pump(() => Desktop.Pad(app).IsOpen, 3));
+                }
+            } finally {
+                Desktop.Close(xterm);
             }
         }
     }
