@@ -79,7 +79,7 @@ namespace Softpad.Tests {
             }
             return item;
         }
-    
+
         // Clicks an item whose action shows message boxes, closing each box as it opens; returns
         // their captions.
         public static List<string> ClickClosingMessages(ToolStripMenuItem item) {

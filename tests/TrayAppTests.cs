@@ -86,7 +86,7 @@ namespace Softpad.Tests {
                 Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(4));
             }
         }
-    
+
         [Fact]
         public void TrayKeepsThePadOnTheLayerChosenAndLetsItGo() {
             Desktop.WriteAppList(DateTime.UtcNow.AddMinutes(-1), "cursor: xterm");
