@@ -16,14 +16,6 @@ namespace Softpad.Tests {
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
-        // Writes the app list with a write time of its own, so a rewrite within the file
-        // system's timestamp resolution still counts as a change.
-        void WriteList(DateTime stamp, params string[] lines) {
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllLines(file, lines);
-            File.SetLastWriteTimeUtc(file, stamp);
-        }
-
         [Fact]
         public void MissingFileIsWrittenWithTheDefaults() {
             var matcher = new AppMatcher(file);
@@ -58,10 +50,10 @@ namespace Softpad.Tests {
 
         [Fact]
         public void EditedFileIsPickedUpByReload() {
-            WriteList(DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
+            Desktop.WriteAppList(file, DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
             var matcher = new AppMatcher(file);
             Assert.Equal("slack", matcher.LayerFor("xterm"));
-            WriteList(DateTime.UtcNow, "cursor: xterm");
+            Desktop.WriteAppList(file, DateTime.UtcNow, "cursor: xterm");
             matcher.Reload();
             Assert.Equal("cursor", matcher.LayerFor("xterm"));
             Assert.Equal(new[] { "xterm" }, matcher.ExesFor("cursor"));
@@ -69,7 +61,7 @@ namespace Softpad.Tests {
 
         [Fact]
         public void FailedReadKeepsTheLastGoodMap() {
-            WriteList(DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
+            Desktop.WriteAppList(file, DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
             var matcher = new AppMatcher(file);
             // A folder where the file should be can be neither read nor replaced by defaults.
             File.Delete(file);
@@ -80,7 +72,7 @@ namespace Softpad.Tests {
             Assert.Null(matcher.LayerFor("chrome"));
 
             Directory.Delete(file);
-            WriteList(DateTime.UtcNow, "cursor: xterm");
+            Desktop.WriteAppList(file, DateTime.UtcNow, "cursor: xterm");
             matcher.Reload();
             Assert.Null(matcher.LoadError);
             Assert.Equal("cursor", matcher.LayerFor("xterm"));
@@ -88,7 +80,7 @@ namespace Softpad.Tests {
 
         [Fact]
         public void ImportRejectsBadFilesAndAppliesAGoodOne() {
-            WriteList(DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
+            Desktop.WriteAppList(file, DateTime.UtcNow.AddMinutes(-1), "slack: xterm");
             var matcher = new AppMatcher(file);
             string source = Path.Combine(dir, "export.txt");
 

@@ -20,7 +20,7 @@ namespace Softpad.Tests {
             }
         }
 
-        // Starts an xterm and gives it the focus; disposing it closes the window.
+        // Starts an xterm and gives it the focus; Close ends it.
         public static Process Xterm() {
             Process xterm = Process.Start(new ProcessStartInfo("xterm") { UseShellExecute = false });
             string window = Run("xdotool", "search --sync --pid " + xterm.Id).Split('\n').Last();
@@ -45,8 +45,9 @@ namespace Softpad.Tests {
             return true;
         }
 
-        public static void WriteAppList(DateTime stamp, params string[] lines) {
-            string path = new AppMatcher().FilePath;
+        // Writes an app list with a write time of its own, so a rewrite within the file system's
+        // timestamp resolution still counts as a change.
+        public static void WriteAppList(string path, DateTime stamp, params string[] lines) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
             File.SetLastWriteTimeUtc(path, stamp);

@@ -8,16 +8,18 @@ using Xunit;
 namespace Softpad.Tests {
     // The tray program as Program.Main builds it; only the last test plugs in a pad.
     public class TrayAppTests {
+        readonly string appList = new AppMatcher().FilePath;
+
         [Fact]
         public void TrayNamesTheAppInFrontAndFollowsEditsOfTheAppList() {
-            Desktop.WriteAppList(DateTime.UtcNow.AddMinutes(-1), "slack: slack");
+            Desktop.WriteAppList(appList, DateTime.UtcNow.AddMinutes(-1), "slack: slack");
             Process xterm = Desktop.Xterm();
             try {
                 using (var app = new TrayApp()) {
                     Assert.Equal("App in front: xterm (not in the app list, keeps none yet)", Desktop.Menu(app)[1].Text);
                     Assert.NotNull(Desktop.Item(app, "App list", "Last app in front: xterm"));
 
-                    Desktop.WriteAppList(DateTime.UtcNow, "slack: slack, xterm");
+                    Desktop.WriteAppList(appList, DateTime.UtcNow, "slack: slack, xterm");
                     Assert.True(Desktop.Pump(() => Desktop.Tip(app) == "Softpad · Slack · pad not found · xterm", 5));
                     ToolStripItemCollection menu = Desktop.Menu(app);
                     Assert.Equal("App in front: xterm → Slack layer", menu[1].Text);
@@ -43,12 +45,12 @@ namespace Softpad.Tests {
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             try {
                 using (var app = new TrayApp()) {
-                    File.Delete(new AppMatcher().FilePath);
+                    File.Delete(appList);
                     Desktop.Item(app, "App list", "Edit app list…").PerformClick();
                     Desktop.Item(app, "App list", "Open log").PerformClick();
                     Assert.True(Desktop.Pump(() => File.Exists(calls) && File.ReadAllLines(calls).Length == 2, 5));
-                    Assert.Equal(new[] { new AppMatcher().FilePath, Log.FilePath }, File.ReadAllLines(calls));
-                    Assert.True(File.Exists(new AppMatcher().FilePath));
+                    Assert.Equal(new[] { appList, Log.FilePath }, File.ReadAllLines(calls));
+                    Assert.True(File.Exists(appList));
                 }
             } finally {
                 Environment.SetEnvironmentVariable("PATH", path);
@@ -89,7 +91,7 @@ namespace Softpad.Tests {
 
         [Fact]
         public void TrayKeepsThePadOnTheLayerChosenAndLetsItGo() {
-            Desktop.WriteAppList(DateTime.UtcNow.AddMinutes(-1), "cursor: xterm");
+            Desktop.WriteAppList(appList, DateTime.UtcNow.AddMinutes(-1), "cursor: xterm");
             Process xterm = Desktop.Xterm();
             try {
                 using (var pad = new PadStandIn("/dev/ttyACM14"))

@@ -12,8 +12,7 @@ namespace Softpad.Stubs {
     // on the command line) and registers it as Windows' Plug and Play would. It answers INFO with
     // "SOFTPAD 1 os=<os> layer=<layer>", takes OS and LAYER lines, and prints each line it
     // receives. With --uart it is the board's CH343 UART port instead (/dev/ttyUSB0 unless named),
-    // which answers nothing.
-    // Ctrl-C or the end of standard input unplugs it.
+    // which answers nothing. Ctrl-C or the end of standard input unplugs it.
     static class Pad {
         const int ReadWrite = 2, NoControllingTerminal = 0x100, NonBlocking = 0x800;
         const short PollIn = 1;
