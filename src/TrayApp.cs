@@ -248,11 +248,8 @@ namespace Softpad
             var setLayer = new ToolStripMenuItem("Set layer now");
             foreach (string layer in AppMatcher.Layers)
             {
-                // Copy into a local so each menu delegate keeps its own layer; under C# 5 the
-                // foreach variable is per iteration, but the copy makes that explicit.
-                string captured = layer;
                 var item = new ToolStripMenuItem(AppMatcher.Title(layer), null,
-                    delegate { SetLayer(captured); });
+                    delegate { SetLayer(layer); });
                 item.Checked = layer == lastLayer;
                 setLayer.DropDownItems.Add(item);
             }
@@ -264,8 +261,7 @@ namespace Softpad
             appList.DropDownItems.Add(new ToolStripSeparator());
             if (foregroundExe != null && foregroundLayer == null)
             {
-                var last = AppMatcher.Normalize(foregroundExe);
-                appList.DropDownItems.Add(Disabled("Last app in front: " + last));
+                appList.DropDownItems.Add(Disabled("Last app in front: " + AppMatcher.Normalize(foregroundExe)));
             }
             appList.DropDownItems.Add(new ToolStripMenuItem("Edit app list…", null,
                 delegate { EditAppList(); }));
