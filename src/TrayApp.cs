@@ -369,7 +369,7 @@ namespace Softpad
             {
                 if (key == null) return;
                 if (enabled)
-                    key.SetValue(RunValue, "\"" + System.Windows.Forms.Application.ExecutablePath + "\"");
+                    key.SetValue(RunValue, "\"" + Application.ExecutablePath + "\"");
                 else
                     key.DeleteValue(RunValue, false);
             }
