@@ -392,18 +392,18 @@ namespace Softpad
             // Icons are cached per key and reused across tray updates, and only disposed in
             // Dispose, so callers must not dispose the returned icon.
             if (icons.TryGetValue(key, out cached)) return cached;
-            Color bg;
+            Color accent;
             switch (key)
             {
-                case "cursor": bg = Color.FromArgb(24, 24, 27); break;
-                case "chrome": bg = Color.FromArgb(26, 115, 232); break;
-                case "slack": bg = Color.FromArgb(74, 21, 75); break;
-                case "pause": bg = Color.FromArgb(161, 98, 7); break;
-                case "busy": bg = Color.FromArgb(185, 28, 28); break;
-                case "offline": bg = Color.FromArgb(113, 113, 122); break;
-                default: bg = Color.FromArgb(54, 87, 214); break;
+                case "cursor": accent = Color.FromArgb(24, 24, 27); break;
+                case "chrome": accent = Color.FromArgb(26, 115, 232); break;
+                case "slack": accent = Color.FromArgb(74, 21, 75); break;
+                case "pause": accent = Color.FromArgb(161, 98, 7); break;
+                case "busy": accent = Color.FromArgb(185, 28, 28); break;
+                case "offline": accent = Color.FromArgb(113, 113, 122); break;
+                default: accent = Color.FromArgb(54, 87, 214); break;
             }
-            using (Bitmap bitmap = BrandLogo.Render(bg))
+            using (Bitmap bitmap = BrandLogo.Render(accent))
             {
                 // Icons built from a handle keep a reference to that GDI
                 // icon, so clone it and free the temporary handle (the tray
