@@ -69,8 +69,8 @@ namespace Softpad {
                         using (RegistryKey deviceKey = usb.OpenSubKey(device)) {
                             if (deviceKey == null) continue;
                             foreach (string instance in deviceKey.GetSubKeyNames()) {
-                                using (RegistryKey pp = deviceKey.OpenSubKey(instance + @"\Device Parameters")) {
-                                    string name = pp == null ? null : pp.GetValue("PortName") as string;
+                                using (RegistryKey parameters = deviceKey.OpenSubKey(instance + @"\Device Parameters")) {
+                                    string name = parameters == null ? null : parameters.GetValue("PortName") as string;
                                     if (name == null || !present.Contains(name)) continue;
                                     var bucket = isPad ? known : rest;
                                     // A port reached through several instance keys is listed once.
@@ -97,8 +97,8 @@ namespace Softpad {
                         using (RegistryKey deviceKey = usb.OpenSubKey(device)) {
                             if (deviceKey == null) continue;
                             foreach (string instance in deviceKey.GetSubKeyNames()) {
-                                using (RegistryKey pp = deviceKey.OpenSubKey(instance + @"\Device Parameters")) {
-                                    string name = pp == null ? null : pp.GetValue("PortName") as string;
+                                using (RegistryKey parameters = deviceKey.OpenSubKey(instance + @"\Device Parameters")) {
+                                    string name = parameters == null ? null : parameters.GetValue("PortName") as string;
                                     if (name != null && present.Contains(name) && !result.Contains(name))
                                         result.Add(name);
                                 }
